@@ -53,7 +53,7 @@ public sealed partial class UpdateEngine
         return false;
     }
     private static async Task<string> HashFile(string file, CancellationToken token) { await using var stream = File.OpenRead(file); return Convert.ToHexString(await SHA256.HashDataAsync(stream, token)).ToLowerInvariant(); }
-    private static InstalledState? ReadState(string path) { try { return JsonSerializer.Deserialize<InstalledState>(File.ReadAllText(path), Json); } catch { return null; } }
+    public static InstalledState? ReadState(string path) { try { return JsonSerializer.Deserialize<InstalledState>(File.ReadAllText(path), Json); } catch { return null; } }
     public async Task<List<ClientFile>> Plan(string root, string language, bool repair, IProgress<ProgressInfo> progress, CancellationToken token)
     {
         var release = Current ?? throw new InvalidOperationException("Check for updates first.");
