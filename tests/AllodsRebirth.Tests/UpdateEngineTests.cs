@@ -33,6 +33,8 @@ public sealed class UpdateEngineTests : IDisposable
         servers.Add(UpdateServer.Serve(Source, release, port)); return new UpdateEngine(new Uri($"http://127.0.0.1:{port}/"), key ?? UpdateEngine.EmbeddedPublicKey());
     }
     private async Task Update(UpdateEngine engine, bool repair = false) { await engine.Fetch(default); await engine.Install(Game, "en", await engine.Plan(Game, "en", repair, progress, default), progress, default); }
+    // flips one byte inside the second chunk, the length kept
+    private static void Alter(string file) { using var stream = File.Open(file, FileMode.Open); stream.Position = 1500000; var b = stream.ReadByte(); stream.Position--; stream.WriteByte((byte)~b); }
     private void AssertInstalled(string path, string from) => Assert.Equal(File.ReadAllBytes(Path.Combine(Source, from)), File.ReadAllBytes(Path.Combine(Game, path)));
 
     [Fact]
@@ -67,7 +69,7 @@ public sealed class UpdateEngineTests : IDisposable
         var engine = Start(UpdateServer.Publish(Source, "1.0.0", 1, "first"));
         await Update(engine);
         var file = Path.Combine(Game, "data/world.pak"); var modified = File.GetLastWriteTimeUtc(file);
-        using (var stream = File.OpenWrite(file)) { stream.Position = 1500000; stream.WriteByte(0); stream.WriteByte(1); }
+        Alter(file);
         File.SetLastWriteTimeUtc(file, modified);
         Assert.Empty(await engine.Plan(Game, "en", false, progress, default));
         Assert.Equal("data/world.pak", Assert.Single(await engine.Plan(Game, "en", true, progress, default)).Path);
@@ -95,7 +97,7 @@ public sealed class UpdateEngineTests : IDisposable
         await older.Fetch(default);
         Assert.Equal("An older update was refused.", (await Assert.ThrowsAsync<InvalidDataException>(() => older.Plan(Game, "en", false, progress, default))).Message);
         Write("data/world.pak", RandomNumberGenerator.GetBytes(2500000)); var second = Start(UpdateServer.Publish(Source, "1.1.0", 3, "second"));
-        using (var stream = File.OpenWrite(Path.Combine(Source, "data/world.pak"))) { stream.Position = 1500000; stream.WriteByte(0); stream.WriteByte(1); }
+        Alter(Path.Combine(Source, "data/world.pak"));
         await Assert.ThrowsAsync<InvalidDataException>(() => Update(second));
         Assert.Equal(first.Files.Single(f => f.Path == "data/world.pak").Sha256, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(Game, "data/world.pak")))).ToLowerInvariant());
     }
