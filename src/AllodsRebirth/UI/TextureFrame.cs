@@ -43,13 +43,13 @@ public sealed class TextureFrame : FrameworkElement
         }
 
         // a small element shrinks the bevel frame with it instead of overlapping it
-        Thickness unit = Slices;
-        double reduce = Math.Min(1, Math.Min(ActualWidth / (unit.Left + unit.Right),
-                                             ActualHeight / (unit.Top + unit.Bottom)));
-        int[] sourceX = { 0, (int)unit.Left, image.PixelWidth - (int)unit.Right, image.PixelWidth };
-        int[] sourceY = { 0, (int)unit.Top, image.PixelHeight - (int)unit.Bottom, image.PixelHeight };
-        double[] targetX = { 0, unit.Left * reduce, ActualWidth - unit.Right * reduce, ActualWidth };
-        double[] targetY = { 0, unit.Top * reduce, ActualHeight - unit.Bottom * reduce, ActualHeight };
+        Thickness slices = Slices;
+        double reduce = Math.Min(1, Math.Min(ActualWidth / (slices.Left + slices.Right),
+                                             ActualHeight / (slices.Top + slices.Bottom)));
+        int[] sourceX = { 0, (int)slices.Left, image.PixelWidth - (int)slices.Right, image.PixelWidth };
+        int[] sourceY = { 0, (int)slices.Top, image.PixelHeight - (int)slices.Bottom, image.PixelHeight };
+        double[] targetX = { 0, slices.Left * reduce, ActualWidth - slices.Right * reduce, ActualWidth };
+        double[] targetY = { 0, slices.Top * reduce, ActualHeight - slices.Bottom * reduce, ActualHeight };
 
         for (int row = 0; row < 3; row++)
             for (int column = 0; column < 3; column++)
