@@ -11,7 +11,7 @@ using Xunit;
 
 namespace AllodsRebirth;
 
-// each job through UpdateEngine against the stand-in update server on 127.0.0.1
+// UpdateEngine checks, updates and repairs against the stand-in update server on 127.0.0.1
 public sealed class UpdateEngineTests : IDisposable
 {
     private readonly string temp = Directory.CreateTempSubdirectory("rebirth-").FullName;
